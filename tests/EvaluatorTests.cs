@@ -8,7 +8,7 @@ public class EvaluatorTests
 
     static JsonObject Policy(string json) => JsonNode.Parse(json)!.AsObject();
     static string Exe(string v) => $$$"""{"windows":{"kind":"exe","value":"{{{v}}}"}}""";
-    static string Verdict(JsonObject p, string app, DateTimeOffset? now = null, int appMin = 0, int totalMin = 0) =>
+    static string Reason(JsonObject p, string app, DateTimeOffset? now = null, int appMin = 0, int totalMin = 0) =>
         Evaluator.Evaluate(p, app, now ?? Mon10, appMin, totalMin).Reason;
 
     [Fact]
@@ -23,9 +23,9 @@ public class EvaluatorTests
     public void Quanenor_and_always_allowed_apps_pass_even_a_lock()
     {
         var p = Policy("""{"controls":{"deviceLock":{"locked":true}}}""");
-        Assert.Equal("always_allowed", Verdict(p, @"C:\Program Files\Quanenor\quanenor-windows-tray.exe"));
+        Assert.Equal("always_allowed", Reason(p, @"C:\Program Files\Quanenor\quanenor-windows-tray.exe"));
         Assert.True(Evaluator.Evaluate(p, @"C:\x\Calc.exe", Mon10, 0, 0, new HashSet<string> { "calc.exe" }).Allowed);
-        Assert.Equal("lock", Verdict(p, "notepad.exe"));
+        Assert.Equal("lock", Reason(p, "notepad.exe"));
     }
 
     [Fact]
@@ -35,7 +35,7 @@ public class EvaluatorTests
         Assert.True(Evaluator.LockActive(Lock("2026-01-05T05:00:00Z"), Mon10));
         Assert.False(Evaluator.LockActive(Lock("2026-01-05T04:00:00Z"), Mon10));
         Assert.False(Evaluator.LockActive(Policy("""{"controls":{"deviceLock":{"locked":false}}}"""), Mon10));
-        Assert.Equal("allowed", Verdict(Lock("2026-01-05T04:00:00Z"), "notepad.exe"));
+        Assert.Equal("allowed", Reason(Lock("2026-01-05T04:00:00Z"), "notepad.exe"));
     }
 
     [Fact]
@@ -46,12 +46,12 @@ public class EvaluatorTests
               {"windows":[{"days":["mon"],"start":"22:00","end":"06:00"}],"allowedApps":[{{{Exe("teams.exe")}}}],"lockScreen":true},
               {"enabled":false,"windows":[{"days":["mon"],"start":"09:00","end":"11:00"}]}]}}
             """);
-        Assert.Equal("downtime", Verdict(p, "game.exe", Ist(5, 23)));
-        Assert.Equal("downtime", Verdict(p, "game.exe", Ist(6, 5, 59)));   // Tuesday morning, from Monday's window
-        Assert.Equal("allowed", Verdict(p, "game.exe", Ist(6, 6)));
-        Assert.Equal("allowed", Verdict(p, "game.exe", Ist(6, 23)));        // Tuesday is not a downtime day
-        Assert.Equal("allowed", Verdict(p, "game.exe", Mon10));            // disabled window
-        Assert.Equal("allowed", Verdict(p, "teams.exe", Ist(5, 23)));
+        Assert.Equal("downtime", Reason(p, "game.exe", Ist(5, 23)));
+        Assert.Equal("downtime", Reason(p, "game.exe", Ist(6, 5, 59)));   // Tuesday morning, from Monday's window
+        Assert.Equal("allowed", Reason(p, "game.exe", Ist(6, 6)));
+        Assert.Equal("allowed", Reason(p, "game.exe", Ist(6, 23)));        // Tuesday is not a downtime day
+        Assert.Equal("allowed", Reason(p, "game.exe", Mon10));            // disabled window
+        Assert.Equal("allowed", Reason(p, "teams.exe", Ist(5, 23)));
         Assert.NotNull(Evaluator.LockScreenDowntime(p, Ist(5, 23)));
         Assert.Null(Evaluator.LockScreenDowntime(p, Mon10));
     }
@@ -64,10 +64,10 @@ public class EvaluatorTests
              "appRules":[{"targetApp":{{{Exe("game.exe")}}},"mode":"block"},{"targetApp":{{{Exe("chat.exe")}}},"mode":"gate"}],
              "unlockGrants":[{"targetApp":{{{Exe("game.exe")}}},"expiresAt":"{{{grantExpires}}}"}]}
             """;
-        Assert.Equal("granted", Verdict(Policy(P("2026-01-05T05:00:00Z")), "game.exe"));
-        Assert.Equal("blocked", Verdict(Policy(P("2026-01-05T04:00:00Z")), "game.exe"));
-        Assert.Equal("blocked", Verdict(Policy(P("2026-01-05T05:00:00Z", frozen: true)), "game.exe"));
-        Assert.Equal("gated", Verdict(Policy(P("2026-01-05T05:00:00Z")), "chat.exe"));
+        Assert.Equal("granted", Reason(Policy(P("2026-01-05T05:00:00Z")), "game.exe"));
+        Assert.Equal("blocked", Reason(Policy(P("2026-01-05T04:00:00Z")), "game.exe"));
+        Assert.Equal("blocked", Reason(Policy(P("2026-01-05T05:00:00Z", frozen: true)), "game.exe"));
+        Assert.Equal("gated", Reason(Policy(P("2026-01-05T05:00:00Z")), "chat.exe"));
     }
 
     [Fact]
@@ -78,22 +78,22 @@ public class EvaluatorTests
               {"targetApp":{{{Exe("school.exe")}}},"mode":"allow","schedule":{"windows":[{"days":["mon"],"start":"08:00","end":"15:00"}]}},
               {"targetApp":{{{Exe("video.exe")}}},"mode":"allow","dailyCapMinutes":30}]}
             """);
-        Assert.Equal("allowed", Verdict(p, "school.exe"));
-        Assert.Equal("schedule", Verdict(p, "school.exe", Ist(5, 16)));
-        Assert.Equal("allowed", Verdict(p, "video.exe", appMin: 29));
-        Assert.Equal("cap", Verdict(p, "video.exe", appMin: 30));
-        Assert.Equal("cap", Verdict(p, "video.exe", totalMin: 120));
-        Assert.Equal("cap", Verdict(p, "notepad.exe", totalMin: 120));
-        Assert.Equal("allowed", Verdict(p, "notepad.exe", totalMin: 119));
+        Assert.Equal("allowed", Reason(p, "school.exe"));
+        Assert.Equal("schedule", Reason(p, "school.exe", Ist(5, 16)));
+        Assert.Equal("allowed", Reason(p, "video.exe", appMin: 29));
+        Assert.Equal("cap", Reason(p, "video.exe", appMin: 30));
+        Assert.Equal("cap", Reason(p, "video.exe", totalMin: 120));
+        Assert.Equal("cap", Reason(p, "notepad.exe", totalMin: 120));
+        Assert.Equal("allowed", Reason(p, "notepad.exe", totalMin: 119));
     }
 
     [Fact]
     public void Default_block_allows_only_approved_apps()
     {
         var p = Policy($$$"""{"controls":{"defaultAppMode":"block","approvedApps":[{{{Exe("word.exe")}}},{"windows":{"kind":"pfn","value":"Microsoft.Paint_8wekyb3d8bbwe"}}]}}""");
-        Assert.Equal("default_block", Verdict(p, "game.exe"));
-        Assert.Equal("allowed", Verdict(p, @"D:\Office\WORD.EXE"));
-        Assert.Equal("allowed", Verdict(p, "microsoft.paint_8wekyb3d8bbwe"));
+        Assert.Equal("default_block", Reason(p, "game.exe"));
+        Assert.Equal("allowed", Reason(p, @"D:\Office\WORD.EXE"));
+        Assert.Equal("allowed", Reason(p, "microsoft.paint_8wekyb3d8bbwe"));
     }
 
     [Fact]
