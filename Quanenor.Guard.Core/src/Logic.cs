@@ -1,5 +1,7 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -92,9 +94,9 @@ public static class DnsPacket
     public static Question? Parse(ReadOnlySpan<byte> q)
     {
         if (q.Length < 12) return null;
-        var id = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(q);
-        if ((System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(q[2..]) & 0x8000) != 0) return null;    // a response
-        if (System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(q[4..]) != 1) return null;              // one question
+        var id = BinaryPrimitives.ReadUInt16BigEndian(q);
+        if ((BinaryPrimitives.ReadUInt16BigEndian(q[2..]) & 0x8000) != 0) return null;    // a response
+        if (BinaryPrimitives.ReadUInt16BigEndian(q[4..]) != 1) return null;              // one question
         int i = 12;
         var name = new StringBuilder();
         while (true)
@@ -109,8 +111,8 @@ public static class DnsPacket
         }
         if (i + 4 > q.Length) return null;
         return new Question(id, name.ToString(),
-            System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(q[i..]),
-            System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(q[(i + 2)..]), i + 4);
+            BinaryPrimitives.ReadUInt16BigEndian(q[i..]),
+            BinaryPrimitives.ReadUInt16BigEndian(q[(i + 2)..]), i + 4);
     }
 
     /// The answer for a refused name: the query echoed back with QR set; an A or AAAA question gets one
@@ -123,17 +125,17 @@ public static class DnsPacket
         head.CopyTo(r, 0);
         r[2] = (byte)(0x80 | (head[2] & 0x79));
         r[3] = 0x80;
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(6), (ushort)(answer is null ? 0 : 1));   // ANCOUNT
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(8), 0);                                    // NSCOUNT
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(10), 0);                                   // ARCOUNT
+        BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(6), (ushort)(answer is null ? 0 : 1));   // ANCOUNT
+        BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(8), 0);                                    // NSCOUNT
+        BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(10), 0);                                   // ARCOUNT
         if (answer is not null)
         {
             var o = r.AsSpan(head.Length);
             o[0] = 0xC0; o[1] = 0x0C;                       // pointer to the question name
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(o[2..], q.Type);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(o[4..], 1);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(o[6..], 60);
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(o[10..], (ushort)answer.Length);
+            BinaryPrimitives.WriteUInt16BigEndian(o[2..], q.Type);
+            BinaryPrimitives.WriteUInt16BigEndian(o[4..], 1);
+            BinaryPrimitives.WriteUInt32BigEndian(o[6..], 60);
+            BinaryPrimitives.WriteUInt16BigEndian(o[10..], (ushort)answer.Length);
             answer.CopyTo(o[12..]);
         }
         return r;
@@ -144,16 +146,16 @@ public static class DnsPacket
     {
         var m = new MemoryStream();
         var h = new byte[12];
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(h, id);
+        BinaryPrimitives.WriteUInt16BigEndian(h, id);
         h[2] = 0x01;                                        // RD
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(h.AsSpan(4), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(h.AsSpan(4), 1);
         m.Write(h);
         foreach (var label in name.TrimEnd('.').Split('.'))
         { m.WriteByte((byte)label.Length); m.Write(Encoding.ASCII.GetBytes(label)); }
         m.WriteByte(0);
         var t = new byte[4];
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(t, type);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(2), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(t, type);
+        BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(2), 1);
         m.Write(t);
         return m.ToArray();
     }
@@ -196,8 +198,8 @@ public static class Canonical
                 else if (v.TryGetValue(out string? s)) Str(sb, s);
                 else if (v.TryGetValue(out bool b)) sb.Append(b ? "true" : "false");
                 else if (v.TryGetValue(out double d)) sb.Append(Num(d));
-                else if (v.TryGetValue(out long l)) sb.Append(l.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                else if (v.TryGetValue(out int i)) sb.Append(i.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                else if (v.TryGetValue(out long l)) sb.Append(l.ToString(CultureInfo.InvariantCulture));
+                else if (v.TryGetValue(out int i)) sb.Append(i.ToString(CultureInfo.InvariantCulture));
                 else sb.Append(v.ToJsonString());
                 break;
         }
@@ -208,8 +210,8 @@ public static class Canonical
     public static string Num(double d)
     {
         if (double.IsNaN(d) || double.IsInfinity(d)) return "null";
-        if (d == Math.Floor(d) && Math.Abs(d) < 1e21) return ((long)d).ToString(System.Globalization.CultureInfo.InvariantCulture);
-        return d.ToString("R", System.Globalization.CultureInfo.InvariantCulture).Replace("E", "e");
+        if (d == Math.Floor(d) && Math.Abs(d) < 1e21) return ((long)d).ToString(CultureInfo.InvariantCulture);
+        return d.ToString("R", CultureInfo.InvariantCulture).Replace("E", "e");
     }
 
     // JSON.stringify escaping: \" \\ \n \r \t \b \f \u00xx for other controls, everything else verbatim.

@@ -35,7 +35,7 @@ internal static class Glyph
     public const string Timer = "\uE916";   // stopwatch
     public const string Link = "\uE71B";    // ExternalLink
 
-    private static readonly string Family = System.Drawing.FontFamily.Families
+    private static readonly string Family = FontFamily.Families
         .Any(f => f.Name == "Segoe Fluent Icons") ? "Segoe Fluent Icons" : "Segoe MDL2 Assets";
 
     public static Font Font(float size) => new(Family, size);
