@@ -42,7 +42,7 @@ public static class Evaluator
     public static bool InWindows(JsonArray? windows, Clock c)
     {
         if (windows == null) return false;
-        var prev = Days[((Array.IndexOf(Days, c.Day)) + 6) % 7];
+        var prev = Days[(Array.IndexOf(Days, c.Day) + 6) % 7];
         foreach (JsonNode n in windows)
         {
             var days = n!["days"]!.AsArray().Select(d => (string)d!).ToArray();
@@ -90,9 +90,7 @@ public static class Evaluator
     public static JsonNode? LockScreenDowntime(JsonObject p, DateTimeOffset now)
     {
         var clock = LocalClock((string?)p["timezone"] ?? "Asia/Kolkata", now);
-        var controls = p["controls"];
-        var downs = controls?["downtimes"];
-        return downs?.AsArray().FirstOrDefault(d =>
+        return p["controls"]?["downtimes"]?.AsArray().FirstOrDefault(d =>
             (bool?)d!["enabled"] != false &&
             (bool?)d["lockScreen"] == true &&
             InWindows(d["windows"]?.AsArray(), clock));
@@ -130,7 +128,7 @@ public static class Evaluator
 
         var rule = (p["appRules"]?.AsArray() ?? new JsonArray()).FirstOrDefault(r => Matches(r!["targetApp"], app));
         var dailyCap = controls["dailyScreenMinutes"] as JsonValue;
-        int? cap = dailyCap == null ? null : (int?)(JsonNode?)dailyCap;
+        int? cap = dailyCap == null ? null : (int?)dailyCap;
 
         if (rule != null)
         {
@@ -143,7 +141,7 @@ public static class Evaluator
             if (sched is { Count: > 0 } && !InWindows(sched, clock))
                 return granted ? new Verdict(true, "granted") : new Verdict(false, "schedule");
             var dailyCapMin = rule["dailyCapMinutes"] as JsonValue;
-            if (dailyCapMin != null && appMinutesToday >= (int)(JsonNode?)dailyCapMin)
+            if (dailyCapMin != null && appMinutesToday >= (int)dailyCapMin)
                 return granted ? new Verdict(true, "granted") : new Verdict(false, "cap");
             if (cap != null && totalMinutesToday >= cap)
                 return granted ? new Verdict(true, "granted") : new Verdict(false, "cap");
